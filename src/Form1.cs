@@ -312,6 +312,9 @@ namespace MemoryMap
 					// previous dump stays on screen.
 					listView1.Items.Clear();
 					listView2.Items.Clear();
+					m_iSelectedIndex = -1;
+					m_currentAllocation = null;
+					label1.Text = "";
 					m_memoryDump = new MemoryDump(stream);
 					Initialize();
 				}

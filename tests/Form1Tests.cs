@@ -106,5 +106,18 @@ namespace MemoryMap.Tests
 			Assert.Equal(type, Lower.Items[0].SubItems[1].Text);
 			Assert.Equal("(" + id + ")", Lower.Items[1].SubItems[1].Text);
 		}
+
+		[Fact]
+		public void OpeningAnotherDumpAfterExpandingStartsAfresh()
+		{
+			Open(TwoHeaps);
+			Click(Upper.Items[1]);
+			Click(Upper.Items[2]);
+			Open(Dumps.Map(Dumps.Heap("gc", Dumps.Object("5", "A", 9), Dumps.Object("6", "B", 1))));
+			Assert.Equal("", Get<Label>("label1").Text);
+
+			Click(Upper.Items[0]);
+			Assert.Equal(new[] {"A", " -5", "B"}, Column(Upper, 0));
+		}
 	}
 }
