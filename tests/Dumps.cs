@@ -32,12 +32,5 @@ namespace MemoryMap.Tests
 		{
 			return new MemoryDump(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
 		}
-
-		public static string Save(string xml)
-		{
-			string path = Path.GetTempFileName();
-			File.WriteAllText(path, xml);
-			return path;
-		}
 	}
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -39,7 +40,10 @@ namespace MemoryMap.Tests
 
 		void Open(string xml)
 		{
-			typeof(Form1).GetMethod("OpenFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] {Dumps.Save(xml)});
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, xml);
+			typeof(Form1).GetMethod("OpenFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] {path});
+			File.Delete(path);
 		}
 
 		static void Click(ListViewItem item)
