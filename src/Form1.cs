@@ -374,6 +374,8 @@ namespace MemoryMap
 
 		private void listView2_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
+			if (listView2.FocusedItem == null)
+				return;
 			int iAllocation = listView2.FocusedItem.Index;
 			MemoryDump.Allocation current = m_currentAllocation;
 			MemoryDump.Allocation selected = null;

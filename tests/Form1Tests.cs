@@ -109,6 +109,10 @@ namespace MemoryMap.Tests
 			Assert.Equal(" -" + id, Upper.FocusedItem.Text);
 			Assert.Equal(type, Lower.Items[0].SubItems[1].Text);
 			Assert.Equal("(" + id + ")", Lower.Items[1].SubItems[1].Text);
+
+			// The rebuilt rows have no focused row, so selecting one follows nothing.
+			Lower.Items[2].Selected = true;
+			Assert.Equal(" -" + id, Upper.FocusedItem.Text);
 		}
 
 		[Fact]
