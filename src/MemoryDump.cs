@@ -176,7 +176,6 @@ namespace MemoryMap
 		{
 			try 
 			{
-				Allocations act = new Allocations();
 				XmlSerializer x = new XmlSerializer(typeof(Allocations));
 				XmlTextReader reader = new XmlTextReader(new StreamReader(s));
 				reader.XmlResolver = null;
